@@ -32,8 +32,10 @@ namespace AlriLin
         private DateTime _displayDate;
         /// <summary>
         /// A value that was never assigned reads back as the local calendar date of Start; CloneFor
-        /// is the method here that assigns one.
+        /// is the method here that assigns one. It is left out of the JSON cache, so a cached task
+        /// reads its date from Start again instead of a UTC date written by the serializer.
         /// </summary>
+        [System.Web.Script.Serialization.ScriptIgnore]
         public DateTime DisplayDate
         {
             get { return _displayDate == DateTime.MinValue ? LocalStart.Date : _displayDate; }
