@@ -3,8 +3,8 @@
  * AlriLin folder. Main first tries to relocate: if the executable lives anywhere else, it copies
  * itself there, launches that copy and exits. It then takes a session-local named mutex. If
  * another process already holds it, Main brings that instance's window forward when the instance
- * is current. Otherwise it kills that instance, waits for the mutex and shows WidgetForm, and the
- * mutex stays held until the form's message loop ends.
+ * is current. Otherwise it kills that instance and waits for the mutex; only once it holds the
+ * mutex does it show WidgetForm, and the mutex stays held until the form's message loop ends.
  */
 using System;
 using System.Diagnostics;
@@ -50,13 +50,15 @@ namespace AlriLin
                     {
                         try { existing.Kill(); existing.WaitForExit(3000); } catch { }
                     }
-                    // Waits up to four seconds for the killed process to release the mutex, and
-                    // the form starts whatever the wait returns. AbandonedMutexException means the
-                    // killed owner never released it, and this thread now holds it.
-                    try { mutex.WaitOne(4000); }
-                    catch (AbandonedMutexException) { }
+                    // Waits up to four seconds for the killed process to release the mutex; when
+                    // this thread does not hold it by then, no form starts. AbandonedMutexException
+                    // means the killed owner never released it, and this thread now holds it.
+                    bool owned = false;
+                    try { owned = mutex.WaitOne(4000); }
+                    catch (AbandonedMutexException) { owned = true; }
                     catch (ThreadInterruptedException) { }
                     catch (ObjectDisposedException) { }
+                    if (!owned) return;
                 }
 
                 Application.EnableVisualStyles();
