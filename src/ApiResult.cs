@@ -2,7 +2,6 @@
  * Defines result shapes for timetable data and for remote calls.
  */
 using System.Collections.Generic;
-using System.Security.Cryptography;
 
 namespace AlriLin
 {

@@ -8,7 +8,6 @@
  * failure comes back as ApiResult.Error and is never thrown to the caller.
  */
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Net;
